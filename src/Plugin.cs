@@ -73,6 +73,12 @@ namespace WiresNativeCursorSupport
             SystemCursor.Apply(RuntimeEnabled);
         }
 
+        private void Update()
+        {
+            // Runs every frame, so an animated theme cursor moves on to its next frame.
+            SystemCursor.Refresh();
+        }
+
         private void OnDestroy()
         {
             SystemCursor.Shutdown();
