@@ -21,8 +21,9 @@ namespace WiresNativeCursorSupport
             string home = Environment.GetEnvironmentVariable("HOME");
             if (string.IsNullOrEmpty(home)) return 0;
 
-            // Wine exposes the Linux file system root as drive Z:.
-            if (home[0] == '/')
+            // Wine exposes the Linux file system root as drive Z:, so HOME is rewritten only where the
+            // process sees Windows paths.
+            if (home[0] == '/' && Path.DirectorySeparatorChar == '\\')
                 home = "Z:" + home.Replace('/', '\\');
 
             if (!Directory.Exists(home)) return 0;

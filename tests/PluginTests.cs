@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using TMPro;
@@ -222,5 +223,30 @@ public sealed class PluginTests : IDisposable
         Assert.Null(Shape());
         _loader.AddComponent<Plugin>();
         Assert.Equal("left_ptr", Shape());
+    }
+
+    [Fact]
+    public void DesktopSizeComesFromKdeThenGtk()
+    {
+        string home = Environment.GetEnvironmentVariable("HOME");
+        string temp = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(temp, ".config", "gtk-3.0"));
+        File.WriteAllText(Path.Combine(temp, ".config", "gtk-3.0", "settings.ini"),
+            "[Settings]\ngtk-cursor-theme-size=32\n");
+        Environment.SetEnvironmentVariable("HOME", temp);
+        try
+        {
+            foreach (var (kde, size) in new[] { ("cursorSize=48", 48), ("", 32), ("cursorSize=300", 32), ("cursorSize=big", 32) })
+            {
+                File.WriteAllText(Path.Combine(temp, ".config", "kcminputrc"), "[Mouse]\n" + kde + "\n");
+                Load();
+                Assert.Equal(size, Cursor.texture.width);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+            Directory.Delete(temp, true);
+        }
     }
 }
