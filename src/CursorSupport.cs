@@ -1,4 +1,3 @@
-using System;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 
 namespace WiresNativeCursorSupport
@@ -259,7 +257,7 @@ namespace WiresNativeCursorSupport
             }
 
             if (string.IsNullOrEmpty(_theme)) _theme = ReadDefaultThemeInheritance();
-            int desktopSize = WiresNativeCursorSupport.DesktopCursorSize.Preferred();
+            int desktopSize = DesktopCursorSize.Preferred();
             if (desktopSize > 0) _size = desktopSize;
             if (_size <= 0) _size = 24;
         }
@@ -346,7 +344,7 @@ namespace WiresNativeCursorSupport
 
                     Vector2 hotspot = new Vector2(item.xhot, item.yhot);
                     // Scale the frame to the preferred size while keeping the hotspot aligned.
-                    tex = WiresNativeCursorSupport.DesktopCursorSize.Resize(
+                    tex = DesktopCursorSize.Resize(
                         tex, _size, ref hotspot, (int)item.size);
                     var cursorFrame = new CursorFrame {
                         Texture = tex,

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace WiresNativeCursorSupport
@@ -58,7 +57,7 @@ namespace WiresNativeCursorSupport
                 if (rep == IntPtr.Zero) return null;
 
                 // NSBitmapImageFileTypePNG = 4, no PNG properties.
-                var png     = SendPng(rep, Sel("representationUsingType:properties:"), (IntPtr)4, IntPtr.Zero);
+                var png     = SendPng(rep, Sel("representationUsingType:properties:"), 4, IntPtr.Zero);
                 if (png == IntPtr.Zero) return null;
 
                 // NSUInteger comes back in the pointer-sized return value and is narrowed to int.
