@@ -103,7 +103,7 @@ namespace WiresNativeCursorSupport
 
             bool value = _toggle.isOn;
             // Stored as 1 for on and 0 for off.
-            PlayerPrefs.SetInt("WireNativeCursorSupport", value ? 1 : 0);
+            PlayerPrefs.SetInt(Plugin.PrefKey, value ? 1 : 0);
             PlayerPrefs.Save();
             _openedValue = value;
             Plugin.SetRuntimeEnabled(value);
@@ -334,7 +334,7 @@ namespace WiresNativeCursorSupport
                 // shape is recomputed.
                 CursorEvents.Dragging = CursorEvents.DragItem(__instance) != null;
                 UIInputHandler h = CursorEvents.s_hover as UIInputHandler;
-                if (h != null && h != null)
+                if (h != null)
                     CursorEvents.s_hoverKind = CursorEvents.ForHandler(h);
                 SystemCursor.Refresh();
             }
