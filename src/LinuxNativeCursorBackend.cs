@@ -208,13 +208,13 @@ namespace WiresNativeCursorSupport
             // is 1550 % 400 = 350, which falls in frame 2. Unscaled time keeps the animation
             // running while game time is paused.
             int elapsed = (int)(Time.unscaledTime * 1000.0f) % frames.TotalDelayMs;
-            int cursor = 0;
+            int frameEndMs = 0;
             for (int i = 0; i < frames.Frames.Count; i++)
             {
                 // Zero delays count as 1 ms, matching how TotalDelayMs was summed.
                 int delay = Math.Max(1, frames.Frames[i].DelayMs);
-                cursor += delay;
-                if (elapsed < cursor) return i;
+                frameEndMs += delay;
+                if (elapsed < frameEndMs) return i;
             }
             return frames.Frames.Count - 1;
         }
