@@ -82,6 +82,8 @@ namespace WiresNativeCursorSupport
         /// </summary>
         private static int     _appliedFrame = -1;
 
+        internal static bool Initialized => _initialized;
+
         internal static bool Initialize()
         {
             try

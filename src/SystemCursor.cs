@@ -41,7 +41,6 @@ namespace WiresNativeCursorSupport
             new Dictionary<NativeCursorKind, MacImage>();
 
         private static bool _active;
-        private static bool _linuxLoaded;
         /// <summary>
         /// The kind shown on macOS. Null makes the next Refresh set the cursor.
         /// </summary>
@@ -87,7 +86,6 @@ namespace WiresNativeCursorSupport
         {
             RestoreGameCursor();
             _active = false;
-            _linuxLoaded = false;
             LinuxNativeCursorBackend.Shutdown();
             foreach (var image in MacImages.Values)
                 if (image.Texture != null) Object.Destroy(image.Texture);
@@ -100,9 +98,7 @@ namespace WiresNativeCursorSupport
             if (IsMac)
                 return GetMacImage(NativeCursorKind.Arrow).Texture != null;
             // The theme's images are read once and kept until Shutdown.
-            if (!_linuxLoaded)
-                _linuxLoaded = LinuxNativeCursorBackend.Initialize();
-            return _linuxLoaded;
+            return LinuxNativeCursorBackend.Initialized || LinuxNativeCursorBackend.Initialize();
         }
 
         private static void RestoreGameCursor()
